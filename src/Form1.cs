@@ -465,11 +465,13 @@ namespace ImageTool
 		{
 			// The image is redrawn into 24bpp so every source format reaches the later 24bpp
 			// LockBits calls in the same layout.
-			var bm = new Bitmap(pictureBoxSource.Image);
+			var bm = new Bitmap(bmpOriginal);
 			var bmp = new Bitmap(bm.Width, bm.Height, PixelFormat.Format24bppRgb);
 			var hres = bm.HorizontalResolution;
 			var vres = bm.VerticalResolution;
-			bmp.SetResolution(hres, vres);
+			// libgdiplus may report no resolution (0), which SetResolution refuses.
+			if( hres > 0 && vres > 0 )
+				bmp.SetResolution(hres, vres);
 			var gr = Graphics.FromImage(bmp);
 			gr.DrawImage(bm, 0, 0);
 			bm.Dispose();
@@ -481,7 +483,8 @@ namespace ImageTool
 			Bitmap img = new Bitmap(convtopal_img.Width, convtopal_img.Height, PixelFormat.Format24bppRgb);
 			hres = convtopal_img.HorizontalResolution;
 			vres = convtopal_img.VerticalResolution;
-			img.SetResolution(hres, vres);
+			if( hres > 0 && vres > 0 )
+				img.SetResolution(hres, vres);
 			gr = Graphics.FromImage(img);
 			gr.DrawImage(convtopal_img, 0, 0);
 
@@ -615,14 +618,16 @@ namespace ImageTool
 				if( (newSize.Width > 0) && (newSize.Height > 0) )
 				{
 					Image thumb = ResizeImage( pictureBoxSource.Image, newSize.Width, newSize.Height, bKeepAspectRatio );
-					// ConvertBitmap starts from pictureBoxSource.Image, so the resized image must
-					// be stored there before the call.
+					// Both conversions below start from copies of pictureBoxSource.Image, so the
+					// resized image is stored there.
 					pictureBoxSource.Image = thumb;
 				}
 			}
 			int nColorsUsed;
 			byte[] RawData,RawDataMono=null;
 			Bitmap convtopal_img = ConvertBitmap(new Bitmap(pictureBoxSource.Image), maxColors, bitPerColor, PalOffset, out nColorsUsed, out RawData);
+			if( !bIsIcon )
+				txtUsedColors.Text = nColorsUsed.ToString();
 			Bitmap monochrome_img;
 			// With more than two colours, a separate monochrome version is built from a grayscale
 			// copy.
@@ -808,10 +813,9 @@ namespace ImageTool
 				numPaletteOffset.Value = nPalOffset;
 			}
 			string outFileName;
-			// ID 9999 means the output is named after the source file. That name has no directory,
-			// so files land in the working directory.
+			// ID 9999 means the output is named after the source file.
 			if( (int) numID.Value == 9999 )
-				outFileName = System.IO.Path.GetFileNameWithoutExtension(SourceFile);
+				outFileName = OutPath + System.IO.Path.GetFileNameWithoutExtension(SourceFile);
 			else
 				outFileName = OutPath + numID.Value.ToString();
 			txtBmpFileName.Text = outFileName;
@@ -920,11 +924,12 @@ namespace ImageTool
 			}
 
 			// Fetch and analyze input arguments ...
-			string strArgs = Environment.CommandLine;
-			// The whole command line, program path included, is split on '/'. Element 0 (the path)
-			// is dropped by shifting each option down one slot and restoring its '/', and the now
-			// duplicated last slot is blanked. A '/' inside a value therefore cuts that value
-			// short.
+			string[] cmdArgs = Environment.GetCommandLineArgs();
+			string strArgs = string.Join(" ", cmdArgs, 1, cmdArgs.Length-1);
+			// The arguments, without the program path, are split on '/'. Element 0 (the text
+			// before the first '/') is dropped by shifting each option down one slot and
+			// restoring its '/', and the now duplicated last slot is blanked. A '/' inside a
+			// value therefore cuts that value short.
 			string[] args = strArgs.Split(new char[]{'/'});
 			System.Diagnostics.Debug.WriteLine("Befehlszeilenargumente:");
 			for(int i=1; i<args.Length; i++)
@@ -1082,7 +1087,7 @@ namespace ImageTool
 					}
 				}
 
-				// Without an existing source file the program exits with code 0.
+				// Without an existing source file the program exits with code -1.
 				if( System.IO.File.Exists(SourceFile) )
 				{
 					if( OutPath.Length == 0 )
@@ -1100,8 +1105,10 @@ namespace ImageTool
 					string finalOutput = OutPath+sOutput;
 					loadSourceImage(SourceFile);
 					doConversion(finalOutput,nPaletteMaxIndex,nBitsPerColor,nPaletteStart,sResize,bKeepAspectRatio,bWriteMonochrome);
+					// Exits once Load has returned: under Mono, Application.Exit inside Load disposes
+					// the form that Application.Run is still about to show.
 					if( !bWait )
-						Application.Exit();
+						BeginInvoke(new MethodInvoker(Application.Exit));
 					else
 					{
 						numColors.Value = nPaletteMaxIndex;
@@ -1113,7 +1120,10 @@ namespace ImageTool
 					}
 				}
 				else
-					Application.Exit();
+				{
+					ExitCode = (int) OutputFormats._NONE_;
+					BeginInvoke(new MethodInvoker(Application.Exit));
+				}
 				
 			}
 			else
