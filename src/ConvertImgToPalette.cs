@@ -39,12 +39,13 @@ namespace ImageManipulation
 			int[] dy = {0, 1, 1, 1};
 			float[] share = {7/16f, 3/16f, 5/16f, 1/16f};
 			byte[] indices = new byte[pixels.Length];
+			float[] want = new float[3];
+			float[] miss = new float[3];
 			for( int y=0; y<height; y++ )
 			{
 				for( int x=0; x<width; x++ )
 				{
 					int i = y*width + x;
-					float[] want = new float[3];
 					for( int c=0; c<3; c++ )
 						want[c] = Math.Max(0, Math.Min(255, ((pixels[i] >> (16-8*c)) & 0xFF) + error[i*3+c]));
 					int best = 0;
@@ -62,7 +63,8 @@ namespace ImageManipulation
 					indices[i] = (byte) best;
 					if( dither == 0 )
 						continue;
-					float[] miss = {want[0]-entries[best, 0], want[1]-entries[best, 1], want[2]-entries[best, 2]};
+					for( int c=0; c<3; c++ )
+						miss[c] = want[c]-entries[best, c];
 					for( int k=0; k<4; k++ )
 					{
 						int nx = x+dx[k], ny = y+dy[k];
