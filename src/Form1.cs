@@ -474,12 +474,14 @@ namespace ImageTool
 				bmp.SetResolution(hres, vres);
 			var gr = Graphics.FromImage(bmp);
 			gr.DrawImage(bm, 0, 0);
+			gr.Dispose();
 			bm.Dispose();
 
 			ConvertImgToPalette convtopal = new ConvertImgToPalette();
 
 			int dither = 1;
 			Image convtopal_img = convtopal.ConvertToPal(bmp, dither, maxColors);
+			bmp.Dispose();
 			Bitmap img = new Bitmap(convtopal_img.Width, convtopal_img.Height, PixelFormat.Format24bppRgb);
 			hres = convtopal_img.HorizontalResolution;
 			vres = convtopal_img.VerticalResolution;
@@ -487,6 +489,7 @@ namespace ImageTool
 				img.SetResolution(hres, vres);
 			gr = Graphics.FromImage(img);
 			gr.DrawImage(convtopal_img, 0, 0);
+			gr.Dispose();
 
 			// Masks the channels of the 24bpp copy of the palette image; img is what the
 			// monochrome branch returns.
@@ -561,16 +564,20 @@ namespace ImageTool
 						outImage.UnlockBits(data);
 					}
 				}
+				convtopal_img.Dispose();
 				return img;
 			}
 			else
 			{
 				// Standard conversion
+				convtopal_img.Dispose();
 				var quantizer = new OctreeQuantizer(maxColors, bitPerColor);
 				var quantized_img = quantizer.Quantize(img);
 				nColorsUsed = quantizer.UsedColors;
 				if (nColorsUsed <= 2)
 				{
+					img.Dispose();
+					quantized_img.Dispose();
 					// If the quantizer found no more than two colours, the conversion is redone as
 					// monochrome so the data goes to .1BP.
 					return ConvertBitmap(bmpOriginal, 2, bitPerColor, PalOffset, out nColorsUsed, out RawData);
@@ -578,6 +585,7 @@ namespace ImageTool
 				// The offset must be set before QuantizeToByteArray builds the raw data.
 				quantizer.PaletteOffsetForByteArray = Convert.ToByte(PalOffset);
 				RawData = quantizer.QuantizeToByteArray(img);
+				img.Dispose();
 				return quantized_img;
 			}
 		}
@@ -625,7 +633,9 @@ namespace ImageTool
 			}
 			int nColorsUsed;
 			byte[] RawData,RawDataMono=null;
-			Bitmap convtopal_img = ConvertBitmap(new Bitmap(pictureBoxSource.Image), maxColors, bitPerColor, PalOffset, out nColorsUsed, out RawData);
+			Bitmap bmSource = new Bitmap(pictureBoxSource.Image);
+			Bitmap convtopal_img = ConvertBitmap(bmSource, maxColors, bitPerColor, PalOffset, out nColorsUsed, out RawData);
+			bmSource.Dispose();
 			if( !bIsIcon )
 				txtUsedColors.Text = nColorsUsed.ToString();
 			Bitmap monochrome_img;
@@ -637,6 +647,7 @@ namespace ImageTool
 				Bitmap bm = new Bitmap(pictureBoxSource.Image);
 				GrayScale(bm);
 				monochrome_img = ConvertBitmap(bm, 2, bitPerColor, PalOffset, out nColorsUsedLocal, out RawDataMono);
+				bm.Dispose();
 			}
 			else
 			{
@@ -650,27 +661,43 @@ namespace ImageTool
 			{
 				ClearPalette();
 				// FileMode.Create overwrites an existing file.
-				System.IO.FileStream fileStreamOut = new System.IO.FileStream(outName + ".1BP", System.IO.FileMode.Create);
-				System.IO.BinaryWriter binWriter = new System.IO.BinaryWriter(fileStreamOut);
-				binWriter.BaseStream.Seek(0,System.IO.SeekOrigin.Begin);
-				binWriter.Write(RawDataMono);
-				fileStreamOut.Close();
-				System.Diagnostics.Debug.WriteLine(outName + ".1BP gespeichert.");
-				// When both files are written, the .8BP code below replaces this one.
-				if( ExitCode != (int) OutputFormats._ICON_ )
-					ExitCode = (int) OutputFormats._1BPP_;
+				try
+				{
+					using( System.IO.FileStream fileStreamOut = new System.IO.FileStream(outName + ".1BP", System.IO.FileMode.Create) )
+					{
+						System.IO.BinaryWriter binWriter = new System.IO.BinaryWriter(fileStreamOut);
+						binWriter.BaseStream.Seek(0,System.IO.SeekOrigin.Begin);
+						binWriter.Write(RawDataMono);
+					}
+					System.Diagnostics.Debug.WriteLine(outName + ".1BP gespeichert.");
+					// When both files are written, the .8BP code below replaces this one.
+					if( ExitCode != (int) OutputFormats._ICON_ )
+						ExitCode = (int) OutputFormats._1BPP_;
+				}
+				catch(Exception ex)
+				{
+					MessageBox.Show("Kann Ausgabedatei " + outName + ".1BP nicht erstellen.\n" + ex.ToString(),"ImageTool Fehler" );
+				}
 			}
 			if(RawData != null)
 			{
 				ShowPalette(RawData);
-				System.IO.FileStream fileStreamOut = new System.IO.FileStream(outName + ".8BP", System.IO.FileMode.Create);
-				System.IO.BinaryWriter binWriter = new System.IO.BinaryWriter(fileStreamOut);
-				binWriter.BaseStream.Seek(0,System.IO.SeekOrigin.Begin);
-				binWriter.Write(RawData);
-				fileStreamOut.Close();
-				System.Diagnostics.Debug.WriteLine(outName + ".8BP gespeichert.");
-				if( ExitCode != (int) OutputFormats._ICON_ )
-					ExitCode = (int) OutputFormats._8BPP_  | (nColorsUsed<<8);
+				try
+				{
+					using( System.IO.FileStream fileStreamOut = new System.IO.FileStream(outName + ".8BP", System.IO.FileMode.Create) )
+					{
+						System.IO.BinaryWriter binWriter = new System.IO.BinaryWriter(fileStreamOut);
+						binWriter.BaseStream.Seek(0,System.IO.SeekOrigin.Begin);
+						binWriter.Write(RawData);
+					}
+					System.Diagnostics.Debug.WriteLine(outName + ".8BP gespeichert.");
+					if( ExitCode != (int) OutputFormats._ICON_ )
+						ExitCode = (int) OutputFormats._8BPP_  | (nColorsUsed<<8);
+				}
+				catch(Exception ex)
+				{
+					MessageBox.Show("Kann Ausgabedatei " + outName + ".8BP nicht erstellen.\n" + ex.ToString(),"ImageTool Fehler" );
+				}
 			}
 			pictureBoxDestination.Image = convtopal_img;
 			if( bGenerateDbgBmps )
@@ -836,6 +863,7 @@ namespace ImageTool
 					// If the file cannot be read as an icon, it is still tried as an ordinary
 					// bitmap below.
 					Icon Temp = new Icon(FileName);
+					Temp.Dispose();
 					bIsIcon = true;
 					IconLoader il = new     IconLoader(FileName);
 					// Each file can contain multiple icons. Don't use this program if source file contains multiple icons!
@@ -1114,6 +1142,8 @@ namespace ImageTool
 						numColors.Value = nPaletteMaxIndex;
 						numBits.Value = nBitsPerColor;
 						numPaletteOffset.Value = nPaletteStart;
+						// The command line takes IDs above the control's default maximum of 9999.
+						numID.Maximum = Math.Max(numID.Maximum, nImageID);
 						numID.Value = nImageID;
 						txtBmpFileName.Text = finalOutput;
 						chkBmpOutput.Checked = bWriteMonochrome;
