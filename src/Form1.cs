@@ -968,11 +968,11 @@ namespace ImageTool
 			// More than one element means at least one '/' option was given.
 			if( args.Length > 1 )
 			{
-				bool bWriteMonochrome=false;
+				bool bGenerateDbgBmps=false;
 				uint nImageID=9999;
 				byte nBitsPerColor = 4;
 				byte nPaletteStart = 32;
-				byte nPaletteMaxIndex = 220;
+				byte nMaxColors = 220;
 				Size sResize = new Size(0,0);
 				bool bKeepAspectRatio=false;
 				System.Diagnostics.Debug.WriteLine("Befehlszeilenargumente:");
@@ -1028,9 +1028,8 @@ namespace ImageTool
 					}
 					else if( s.StartsWith("/O") )
 					{
-						// This flag is passed as bGenerateDbgBmps, so /O writes both .8BM and
-						// .1BM.
-						bWriteMonochrome = true;
+						// /O writes both .8BM and .1BM.
+						bGenerateDbgBmps = true;
 						System.Diagnostics.Debug.WriteLine("BMP output enabled." );
 					}
 					else if( s.StartsWith("/B=") )
@@ -1054,8 +1053,8 @@ namespace ImageTool
 						st = s.Remove(0,3);
 						try
 						{
-							nPaletteMaxIndex = byte.Parse(st);
-							System.Diagnostics.Debug.WriteLine("Max. # of palette entries: " + nPaletteMaxIndex.ToString());
+							nMaxColors = byte.Parse(st);
+							System.Diagnostics.Debug.WriteLine("Max. # of palette entries: " + nMaxColors.ToString());
 						}
 						catch(Exception )
 						{
@@ -1132,21 +1131,21 @@ namespace ImageTool
 						sOutput = System.IO.Path.GetFileNameWithoutExtension(SourceFile);
 					string finalOutput = OutPath+sOutput;
 					loadSourceImage(SourceFile);
-					doConversion(finalOutput,nPaletteMaxIndex,nBitsPerColor,nPaletteStart,sResize,bKeepAspectRatio,bWriteMonochrome);
+					doConversion(finalOutput,nMaxColors,nBitsPerColor,nPaletteStart,sResize,bKeepAspectRatio,bGenerateDbgBmps);
 					// Exits once Load has returned: under Mono, Application.Exit inside Load disposes
 					// the form that Application.Run is still about to show.
 					if( !bWait )
 						BeginInvoke(new MethodInvoker(Application.Exit));
 					else
 					{
-						numColors.Value = nPaletteMaxIndex;
+						numColors.Value = nMaxColors;
 						numBits.Value = nBitsPerColor;
 						numPaletteOffset.Value = nPaletteStart;
 						// The command line takes IDs above the control's default maximum of 9999.
 						numID.Maximum = Math.Max(numID.Maximum, nImageID);
 						numID.Value = nImageID;
 						txtBmpFileName.Text = finalOutput;
-						chkBmpOutput.Checked = bWriteMonochrome;
+						chkBmpOutput.Checked = bGenerateDbgBmps;
 					}
 				}
 				else
