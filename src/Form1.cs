@@ -421,7 +421,7 @@ namespace ImageTool
 			int ctrPanel=0;
 			int bpc = Convert.ToInt32(numBits.Value);
 			// Keeps the top bpc bits of each channel, e.g. bpc 4 gives 0xF0.
-			byte b = (byte) (0xFF<<(8-bpc));
+			byte bytmask = (byte) (0xFF<<(8-bpc));
 			for( int r=0; r<8; r++ )
 			{
 				for( int c=0; c<32; c++ )
@@ -435,9 +435,9 @@ namespace ImageTool
 					}
 					else
 					{
-						int red = BinData[6+ctr-iStart+0]&b;
-						int green =BinData[6+ctr-iStart+1]&b;
-						int blue = BinData[6+ctr-iStart+2]&b;
+						int red = BinData[6+ctr-iStart+0]&bytmask;
+						int green =BinData[6+ctr-iStart+1]&bytmask;
+						int blue = BinData[6+ctr-iStart+2]&bytmask;
 						thisPanel.BackColor = Color.FromArgb( red, green, blue );
 						thisPanel.BorderStyle = BorderStyle.Fixed3D;
 						toolTip1.SetToolTip( thisPanel, 
@@ -504,8 +504,8 @@ namespace ImageTool
 				// The palette image is read as 8bpp indexed, one byte per pixel.
 				var data=outImage.LockBits( new Rectangle(0, 0, img.Width, img.Height), ImageLockMode.ReadOnly, PixelFormat.Format8bppIndexed);
 				// Bytes per packed row, rounded up: width 100 gives 13.
-				var extraBytes = (outImage.Width + 7)/8;
-				var rawDataBytes = extraBytes*outImage.Height;
+				var bytesPerRow = (outImage.Width + 7)/8;
+				var rawDataBytes = bytesPerRow*outImage.Height;
 				RawData = new byte[rawDataBytes + 4];
 				unsafe
 				{
@@ -526,7 +526,7 @@ namespace ImageTool
 						{
 							index = y * data.Stride;
 							var xIdx = 0;
-							for (int x = 0; x < extraBytes; x++)
+							for (int x = 0; x < bytesPerRow; x++)
 							{
 								byte val = 0;
 								// Each locked byte is a palette index and only its lowest bit is
@@ -803,7 +803,7 @@ namespace ImageTool
 		}
 		public Image ResizeImage(Image img, int DesiredWidth, int DesiredHeight, bool bKeepAspectRatio)
 		{
-			int fWidth=DesiredWidth,fHeight=DesiredHeight;
+			int nWidth=DesiredWidth,nHeight=DesiredHeight;
 			if( bKeepAspectRatio )
 			{
 				int nOriginalWidth = img.Width;
@@ -814,17 +814,17 @@ namespace ImageTool
 				// 640x480 into 320x240 stays 320x240.
 				if( fSrcAspectRatio > fDestAspectRatio )
 				{
-					fHeight = Convert.ToInt32((DesiredWidth/(float)nOriginalWidth)*nOriginalHeight);
+					nHeight = Convert.ToInt32((DesiredWidth/(float)nOriginalWidth)*nOriginalHeight);
 				}
 				else
 				{
-					fWidth = Convert.ToInt32((DesiredHeight/(float)nOriginalHeight)*nOriginalWidth);
+					nWidth = Convert.ToInt32((DesiredHeight/(float)nOriginalHeight)*nOriginalWidth);
 				}
 			}
 			// GetThumbnailImage needs a callback. ThumbnailCallback returns false, so the call
 			// never aborts.
 			Image.GetThumbnailImageAbort dummyCallback = new    Image.GetThumbnailImageAbort(ThumbnailCallback);
-			return img.GetThumbnailImage(fWidth, fHeight,dummyCallback, IntPtr.Zero);
+			return img.GetThumbnailImage(nWidth, nHeight,dummyCallback, IntPtr.Zero);
 		}
 
 		private void cmdDoIt_Click(object sender, System.EventArgs e)
