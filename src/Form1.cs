@@ -414,8 +414,8 @@ namespace ImageTool
 		{
 			// Bytes 4 and 5 hold the first and last used palette index, and times 3 turns them
 			// into RGB byte offsets. Colour data starts at byte 6 with the first used index.
-			int iStart=(int) BinData[4] *3;
-			int iEnd=(int) BinData[5]*3;
+			int iStart=BinData[4]*3;
+			int iEnd=BinData[5]*3;
 			if( !bWait ) return;
 			int ctr=0;
 			int ctrPanel=0;
@@ -823,7 +823,7 @@ namespace ImageTool
 			}
 			// GetThumbnailImage needs a callback. ThumbnailCallback returns false, so the call
 			// never aborts.
-			Image.GetThumbnailImageAbort dummyCallback = new    Image.GetThumbnailImageAbort(ThumbnailCallback);
+			Image.GetThumbnailImageAbort dummyCallback = new Image.GetThumbnailImageAbort(ThumbnailCallback);
 			return img.GetThumbnailImage(nWidth, nHeight,dummyCallback, IntPtr.Zero);
 		}
 
@@ -841,7 +841,7 @@ namespace ImageTool
 			}
 			string outFileName;
 			// ID 9999 means the output is named after the source file.
-			if( (int) numID.Value == 9999 )
+			if( numID.Value == 9999 )
 				outFileName = OutPath + System.IO.Path.GetFileNameWithoutExtension(SourceFile);
 			else
 				outFileName = OutPath + numID.Value.ToString();
@@ -862,10 +862,9 @@ namespace ImageTool
 				{
 					// If the file cannot be read as an icon, it is still tried as an ordinary
 					// bitmap below.
-					Icon Temp = new Icon(FileName);
-					Temp.Dispose();
+					new Icon(FileName).Dispose();
 					bIsIcon = true;
-					IconLoader il = new     IconLoader(FileName);
+					IconLoader il = new IconLoader(FileName);
 					// Each file can contain multiple icons. Don't use this program if source file contains multiple icons!
 					if ( (il.resourceType == 1 ) && ( il.count>=0 ) )
 					{
