@@ -591,6 +591,31 @@ namespace ImageTool
 		}
 
 		/// <summary>
+		/// Writes raw .1BP/.8BP data. A failure is shown in a message box.
+		/// </summary>
+		/// <returns>True if the file was written.</returns>
+		private bool WriteRawFile(string fileName, byte[] data)
+		{
+			// FileMode.Create overwrites an existing file.
+			try
+			{
+				using( System.IO.FileStream fileStreamOut = new System.IO.FileStream(fileName, System.IO.FileMode.Create) )
+				{
+					System.IO.BinaryWriter binWriter = new System.IO.BinaryWriter(fileStreamOut);
+					binWriter.BaseStream.Seek(0,System.IO.SeekOrigin.Begin);
+					binWriter.Write(data);
+				}
+				System.Diagnostics.Debug.WriteLine(fileName + " gespeichert.");
+				return true;
+			}
+			catch(Exception ex)
+			{
+				MessageBox.Show("Kann Ausgabedatei " + fileName + " nicht erstellen.\n" + ex.ToString(),"ImageTool Fehler" );
+				return false;
+			}
+		}
+
+		/// <summary>
 		/// Converts a graphic into an indexed one, generates a monochrome and palette-based bitmap. Resizes the bitmap if necessary.
 		/// </summary>
 		/// <param name="outName">Common portion (without file extension) for storing the .1BP, .8BP, .1BM and .8BM files.</param>
@@ -660,44 +685,15 @@ namespace ImageTool
 			if(RawDataMono != null)
 			{
 				ClearPalette();
-				// FileMode.Create overwrites an existing file.
-				try
-				{
-					using( System.IO.FileStream fileStreamOut = new System.IO.FileStream(outName + ".1BP", System.IO.FileMode.Create) )
-					{
-						System.IO.BinaryWriter binWriter = new System.IO.BinaryWriter(fileStreamOut);
-						binWriter.BaseStream.Seek(0,System.IO.SeekOrigin.Begin);
-						binWriter.Write(RawDataMono);
-					}
-					System.Diagnostics.Debug.WriteLine(outName + ".1BP gespeichert.");
-					// When both files are written, the .8BP code below replaces this one.
-					if( ExitCode != (int) OutputFormats._ICON_ )
-						ExitCode = (int) OutputFormats._1BPP_;
-				}
-				catch(Exception ex)
-				{
-					MessageBox.Show("Kann Ausgabedatei " + outName + ".1BP nicht erstellen.\n" + ex.ToString(),"ImageTool Fehler" );
-				}
+				// When both files are written, the .8BP code below replaces this one.
+				if( WriteRawFile(outName + ".1BP", RawDataMono) && ExitCode != (int) OutputFormats._ICON_ )
+					ExitCode = (int) OutputFormats._1BPP_;
 			}
 			if(RawData != null)
 			{
 				ShowPalette(RawData);
-				try
-				{
-					using( System.IO.FileStream fileStreamOut = new System.IO.FileStream(outName + ".8BP", System.IO.FileMode.Create) )
-					{
-						System.IO.BinaryWriter binWriter = new System.IO.BinaryWriter(fileStreamOut);
-						binWriter.BaseStream.Seek(0,System.IO.SeekOrigin.Begin);
-						binWriter.Write(RawData);
-					}
-					System.Diagnostics.Debug.WriteLine(outName + ".8BP gespeichert.");
-					if( ExitCode != (int) OutputFormats._ICON_ )
-						ExitCode = (int) OutputFormats._8BPP_  | (nColorsUsed<<8);
-				}
-				catch(Exception ex)
-				{
-					MessageBox.Show("Kann Ausgabedatei " + outName + ".8BP nicht erstellen.\n" + ex.ToString(),"ImageTool Fehler" );
-				}
+				if( WriteRawFile(outName + ".8BP", RawData) && ExitCode != (int) OutputFormats._ICON_ )
+					ExitCode = (int) OutputFormats._8BPP_  | (nColorsUsed<<8);
 			}
 			pictureBoxDestination.Image = convtopal_img;
 			if( bGenerateDbgBmps )
